@@ -1,0 +1,12 @@
+namespace Manager.Core.Models
+{
+    public enum EStatus
+    {
+        NotInstalled,
+        Installed,
+        UpdateAvailable,
+        Downloading,
+        Multi,
+        NotAvailable
+    }
+}
