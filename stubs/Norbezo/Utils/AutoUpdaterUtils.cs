@@ -50,7 +50,7 @@ namespace Norbezo.Utils
             File.WriteAllText(shortcut, "#!/bin/sh\nexec mono \"$(dirname \"$0\")/AppStarter.exe\"\n");
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                Process.Start("chmod", "+x \"" + shortcut + "\"").WaitForExit();
+                Process.Start("chmod", "+x \"" + Path.GetFullPath(shortcut) + "\"").WaitForExit();
             }
 
             using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey + appName))
