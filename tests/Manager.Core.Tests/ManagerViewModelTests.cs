@@ -13,7 +13,7 @@ namespace Manager.Core.Tests
             var manager = new ManagerViewModel();
 
             Assert.Same(manager, ManagerViewModel.Instance);
-            Assert.Equal(new[] { "Planner", "Notes", "Studio" }, manager.Softwares.Select(s => s.Name));
+            Assert.Equal(new[] { "planner", "notes", "studio" }, manager.Softwares.Select(s => s.Name));
             Assert.Equal(new[] { EStatus.NotInstalled, EStatus.NotInstalled, EStatus.Multi }, manager.Softwares.Select(s => s.Status).ToArray());
         }
     }
