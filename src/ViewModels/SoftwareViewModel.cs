@@ -149,11 +149,8 @@ namespace Manager.Core.ViewModels
             get { return _errorMessage; }
             set
             {
-                if (value != null)
-                {
-                    _errorMessage = typeof(LocalizableStrings).GetProperty(value).GetValue(this, null).ToString();
-                    _errorType = value;
-                }
+                _errorMessage = value == null ? null : typeof(LocalizableStrings).GetProperty(value).GetValue(this, null).ToString();
+                _errorType = value;
                 OnPropertyChanged("ErrorMessage");
             }
         }
@@ -513,7 +510,7 @@ namespace Manager.Core.ViewModels
 
                                             Icon = d.Icon;
 
-                                            DisplayName = DisplayName + " " + d.DisplayName;
+                                            DisplayName = Name + " " + d.DisplayName;
                                         }
                                         else
                                         {
@@ -541,7 +538,7 @@ namespace Manager.Core.ViewModels
                                         Parent.Version = subkey.GetValue("DisplayVersion").ToString();
                                         Parent.Icon = Icon;
 
-                                        Parent.DisplayName = Parent.DisplayName + " " + DisplayName;
+                                        Parent.DisplayName = Parent.Name + " " + DisplayName;
                                     }
 
                                     if (Declinations != null)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Manager.Core.Models;
 using Manager.Core.ViewModels;
 using Microsoft.Win32;
 using NLog;
@@ -39,6 +40,22 @@ namespace Manager.Core.Tests
             return new ManagerViewModel().Softwares.Single(s => s.Name == name);
         }
 
+        // Installs the app through its TouchCommand, then gives it as a new start of the program resolves it.
+        protected static async Task<SoftwareViewModel> Install(string name)
+        {
+            var item = Start(name);
+            item.TouchCommand.Execute(null);
+            await Until(() => item.Status == EStatus.Installed);
+            return await Resolved(name);
+        }
+
+        protected static async Task<SoftwareViewModel> Resolved(string name)
+        {
+            var item = Start(name);
+            await Until(() => item.Status != EStatus.NotInstalled && item.Status != EStatus.Multi);
+            return item;
+        }
+
         protected static async Task Until(Func<bool> condition)
         {
             for (var i = 0; i < 300 && !condition(); i++)
@@ -56,7 +73,7 @@ namespace Manager.Core.Tests
 
         private static void Clean()
         {
-            foreach (var app in new[] { "Planner", "Notes", "Studio" })
+            foreach (var app in new[] { "planner", "notes", "studio" })
             {
                 foreach (var folder in new[] { ManagerViewModel.DefaultDirectory + app, Path.Combine(DataDirectory, app) })
                 {

@@ -36,9 +36,20 @@ namespace Manager.Core.Tests
             new FastZip().CreateZip(zipPath, folder, true, null);
         }
 
-        // Puts a release of packageId holding the files of packageFolder on the server, as the newest one.
-        public void Publish(string packageId, string version, string packageFolder)
+        // Puts a release of packageId on the server, as the newest one: a package holding the program <id>.exe,
+        // a copy of the given program, or a file that is none.
+        public void Publish(string packageId, string version, string program = null)
         {
+            var packageFolder = NewFolder();
+            var exe = Path.Combine(packageFolder, Path.GetFileName(packageId) + ".exe");
+            if (program == null)
+            {
+                File.WriteAllText(exe, "program");
+            }
+            else
+            {
+                File.Copy(program, exe);
+            }
             var folder = Directory.CreateDirectory(Path.Combine(Folder, packageId)).FullName;
             var package = Path.GetFileName(packageId) + "-" + version + "-full.nupkg";
             Zip(packageFolder, Path.Combine(folder, package));
