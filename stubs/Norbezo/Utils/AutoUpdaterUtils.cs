@@ -19,25 +19,26 @@ namespace Norbezo.Utils
 
         public static void AutoUpdateDeclinationApp(string packageId, string appName, string root, string updateUrl, Action<int> progress, Action completed, ShortcutLocation shortcutLocation)
         {
+            var appFolder = Path.Combine(root, appName);
+            var packages = Directory.CreateDirectory(Path.Combine(appFolder, "packages")).FullName;
             string release;
+            string package;
             using (var client = new WebClient())
             {
                 release = LastLine(client.DownloadString(updateUrl + packageId + "/RELEASES"));
-            }
-            var fields = release.Split(' ');
-            var appFolder = Path.Combine(root, appName);
-            var packages = Directory.CreateDirectory(Path.Combine(appFolder, "packages")).FullName;
-            var package = Path.Combine(packages, fields[1]);
-            using (var client = new WebClient())
-            using (var source = client.OpenRead(updateUrl + packageId + "/" + fields[1]))
-            using (var target = File.Create(package))
-            {
-                var buffer = new byte[81920];
-                int read;
-                while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                var fields = release.Split(' ');
+                var size = long.Parse(fields[2]);
+                package = Path.Combine(packages, fields[1]);
+                using (var source = client.OpenRead(updateUrl + packageId + "/" + fields[1]))
+                using (var target = File.Create(package))
                 {
-                    target.Write(buffer, 0, read);
-                    progress((int)(target.Length * 100 / long.Parse(fields[2])));
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        target.Write(buffer, 0, read);
+                        progress((int)(target.Length * 100 / size));
+                    }
                 }
             }
             File.WriteAllText(Path.Combine(packages, "RELEASES"), release);
