@@ -353,6 +353,16 @@ namespace Manager.Core.ViewModels
                 return;
             }
 
+            var status = Status;
+            var parentStatus = Parent != null ? Parent.Status : status;
+            Action resetStatus = () =>
+            {
+                Status = status;
+                if (Parent != null)
+                {
+                    Parent.Status = parentStatus;
+                }
+            };
             try
             {
                 var dataNeeded = false;
@@ -415,6 +425,12 @@ namespace Manager.Core.ViewModels
                             };
                             webClient.DownloadFileCompleted += (sender, args) =>
                             {
+                                if (args.Error != null || args.Cancelled)
+                                {
+                                    resetStatus();
+                                    ErrorMessage = "Error_Exception";
+                                    return;
+                                }
                                 GzipManager.ExtractZipFile(Path.Combine(Path.GetTempPath(), mainAppName) + "\\data.dym", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Bellabex\\", null);
                                 DownloadProgress = 0;
                                 Status = EStatus.Installed;
@@ -428,6 +444,8 @@ namespace Manager.Core.ViewModels
                                         {
                                             Parent.HasDeclinations = false;
                                             Parent.ResolveIsInstalled();
+                                            Parent.DownloadProgress = 0;
+                                            Parent.Status = EStatus.Installed;
                                         }
                                     });
                                 });
@@ -463,10 +481,12 @@ namespace Manager.Core.ViewModels
             }
             catch (UnauthorizedAccessException)
             {
+                resetStatus();
                 ErrorMessage = "Error_UnauthorizedAccess";
             }
             catch (Exception)
             {
+                resetStatus();
                 ErrorMessage = "Error_Exception";
             }
         }
@@ -499,9 +519,9 @@ namespace Manager.Core.ViewModels
                             {
                                 if (Declinations != null)
                                 {
+                                    var isInstalled = false;
                                     foreach (var d in Declinations)
                                     {
-                                        var isInstalled = false;
                                         if (Directory.GetDirectories(subkey.GetValue("InstallLocation").ToString()).FirstOrDefault(f => f.EndsWith(d.Name)) != null)
                                         {
                                             Status = EStatus.Installed;
@@ -544,6 +564,10 @@ namespace Manager.Core.ViewModels
                                     if (Declinations != null)
                                     {
                                         var installed = Declinations.FirstOrDefault(d => d.Status == EStatus.Installed);
+                                        if (installed == null)
+                                        {
+                                            return;
+                                        }
                                         str = Name + "/" + installed.Name;
                                         Icon = installed.Icon;
                                     }

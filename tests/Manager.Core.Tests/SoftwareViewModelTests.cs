@@ -40,6 +40,29 @@ namespace Manager.Core.Tests
         }
 
         [Fact]
+        public async Task FailedDataDownloadLeavesTheItemNotInstalled()
+        {
+            Server.Publish("planner", "1.2.0");
+            var data = Path.Combine(Server.Folder, "planner", "data.dym");
+            File.WriteAllText(data, "data");
+            var planner = Start("planner");
+            // The data file is gone from the server once the package is in.
+            planner.PropertyChanged += (sender, args) =>
+            {
+                if (planner.DownloadProgress == 100)
+                {
+                    File.Delete(data);
+                }
+            };
+
+            planner.TouchCommand.Execute(null);
+
+            await Until(() => planner.ErrorMessage != null);
+            Assert.Equal(EStatus.NotInstalled, planner.Status);
+            Assert.Equal(LocalizableStrings.Error_Exception, planner.ErrorMessage);
+        }
+
+        [Fact]
         public void InstallWithTheServerDownIsNotAvailable()
         {
             var planner = Start("planner");
@@ -168,6 +191,7 @@ namespace Manager.Core.Tests
             ResourceManagerService.ChangeLocale("en");
             planner.TouchCommand.Execute(null);
             Assert.Equal("An error occurred. Please try again.", planner.ErrorMessage);
+            Assert.Equal(EStatus.NotInstalled, planner.Status);
 
             try
             {
