@@ -499,23 +499,23 @@ namespace Manager.Core.ViewModels
                 {
                     return;
                 }
-                const string rrmKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                using (var key = Registry.CurrentUser.OpenSubKey(rrmKey))
+                const string uninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+                using (var key = Registry.CurrentUser.OpenSubKey(uninstallKey))
                 {
                     if (key == null)
                     {
                         return;
                     }
-                    foreach (var k in key.GetSubKeyNames())
+                    foreach (var subKeyName in key.GetSubKeyNames())
                     {
-                        var n = Name;
+                        var appName = Name;
                         if (Parent != null)
                         {
-                            n = Parent.Name;
+                            appName = Parent.Name;
                         }
-                        if (k.Contains(n))
+                        if (subKeyName.Contains(appName))
                         {
-                            using (var subkey = key.OpenSubKey(k))
+                            using (var subkey = key.OpenSubKey(subKeyName))
                             {
                                 if (Declinations != null)
                                 {
@@ -550,10 +550,10 @@ namespace Manager.Core.ViewModels
 
                                 if (ManagerViewModel.Connected)
                                 {
-                                    var str = Name;
+                                    var packageId = Name;
                                     if (Parent != null)
                                     {
-                                        str = Parent.Name + "/" + Name;
+                                        packageId = Parent.Name + "/" + Name;
                                         Parent.InstallPath = InstallPath;
                                         Parent.Version = subkey.GetValue("DisplayVersion").ToString();
                                         Parent.Icon = Icon;
@@ -568,11 +568,11 @@ namespace Manager.Core.ViewModels
                                         {
                                             return;
                                         }
-                                        str = Name + "/" + installed.Name;
+                                        packageId = Name + "/" + installed.Name;
                                         Icon = installed.Icon;
                                     }
 
-                                    var isNeedUpdate = await AutoUpdaterUtils.CheckUpdate(str, Path.GetDirectoryName(InstallPath), ManagerViewModel.UpdateUrl);
+                                    var isNeedUpdate = await AutoUpdaterUtils.CheckUpdate(packageId, Path.GetDirectoryName(InstallPath), ManagerViewModel.UpdateUrl);
                                     Status = isNeedUpdate ? EStatus.UpdateAvailable : EStatus.Installed;
                                 }
                                 else
